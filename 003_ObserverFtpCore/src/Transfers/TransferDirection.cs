@@ -1,0 +1,10 @@
+namespace ObserverFtp.Core.Transfers;
+
+public enum TransferDirection
+{
+    /// <summary>
+    /// Local file sent to the server.
+    /// </summary>
+    Upload,
+    Download,
+}
