@@ -116,7 +116,7 @@ A site can only be used here after you turn on Allow automation for it in Observ
         // Shell sites are left out because RequireAutomation refuses them. Ungrouped sites sort as
         // an empty group, so they come first.
         var sites = store.Sites
-            .Where(s => s.Kind == SiteKind.File)
+            .Where(s => s.Kind == SiteKind.Files)
             .OrderBy(s => s.Group ?? "", StringComparer.OrdinalIgnoreCase)
             .ThenBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -259,12 +259,12 @@ A site can only be used here after you turn on Allow automation for it in Observ
                 .OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
 
         return new Groups(
-            Of(PairState.LocalNewer),
-            Of(PairState.LocalOnly),
-            Of(PairState.RemoteNewer),
-            Of(PairState.RemoteOnly),
-            Of(PairState.SizeMismatch, PairState.ChangedBothSides),
-            LineEndingsOnly: tree.Items.Count(i => i.Pair.State == PairState.MatchesExceptLineEndings));
+            Of(PairState.ChangedHere),
+            Of(PairState.OnlyHere),
+            Of(PairState.ChangedThere),
+            Of(PairState.OnlyThere),
+            Of(PairState.Different, PairState.ChangedBoth),
+            LineEndingsOnly: tree.Items.Count(i => i.Pair.State == PairState.SameExceptLineEndings));
     }
 
     /// <summary>Prints a titled list, or says nothing if there's nothing to list.</summary>
@@ -333,9 +333,9 @@ A site can only be used here after you turn on Allow automation for it in Observ
             foreach (var compared in tree.Items)
             {
                 var pair = compared.Pair;
-                // SizeMismatch counts as changed on both sides: it is skipped unless
+                // Different counts as changed on both sides: it is skipped unless
                 // --include-conflicts is given, and then it goes in whichever direction was asked.
-                var bothChanged = pair.State is PairState.ChangedBothSides or PairState.SizeMismatch;
+                var bothChanged = pair.State is PairState.ChangedBoth or PairState.Different;
                 if (bothChanged && !args.Has("--include-conflicts"))
                 {
                     skippedConflicts.Add(compared.RelativePath);
@@ -344,20 +344,20 @@ A site can only be used here after you turn on Allow automation for it in Observ
                 // An upload needs a local file, and a download needs a remote file. Items that
                 // fall outside the requested direction are dropped without a message.
                 if (direction == TransferDirection.Upload && pair.Local is not null
-                    && (bothChanged || pair.State is PairState.LocalNewer or PairState.LocalOnly))
+                    && (bothChanged || pair.State is PairState.ChangedHere or PairState.OnlyHere))
                 {
                     plan.Add((new TransferItem(direction, pair.Local.Path, pair.RemotePath, pair.Local.Size),
-                        compared.RelativePath, pair.State == PairState.LocalOnly ? "new" : bothChanged ? "changed on both sides" : "changed"));
+                        compared.RelativePath, pair.State == PairState.OnlyHere ? "new" : bothChanged ? "changed on both sides" : "changed"));
                 }
                 else if (direction == TransferDirection.Download && pair.Remote is not null
-                    && (bothChanged || pair.State is PairState.RemoteNewer or PairState.RemoteOnly))
+                    && (bothChanged || pair.State is PairState.ChangedThere or PairState.OnlyThere))
                 {
                     // A server-only file has no local path yet, so one is built under the local
-                    // folder. The slashes are turned into Windows separators.
+                    // folder. The slashes are turned into this computer's separators.
                     plan.Add((new TransferItem(direction,
-                        pair.Local?.Path ?? Path.Combine(local, compared.RelativePath.Replace('/', '\\')),
+                        pair.Local?.Path ?? Path.Combine(local, compared.RelativePath.Replace('/', Path.DirectorySeparatorChar)),
                         pair.Remote.Path, pair.Remote.Size),
-                        compared.RelativePath, pair.State == PairState.RemoteOnly ? "new" : bothChanged ? "changed on both sides" : "changed"));
+                        compared.RelativePath, pair.State == PairState.OnlyThere ? "new" : bothChanged ? "changed on both sides" : "changed"));
                 }
             }
         }
@@ -643,7 +643,7 @@ A site can only be used here after you turn on Allow automation for it in Observ
 
     private static void RequireAutomation(Site site)
     {
-        if (site.Kind == SiteKind.Shell)
+        if (site.Kind == SiteKind.Ssh)
         {
             throw new CliError($"{site.Name} is an SSH server. observer-ftp works with file sites.", BadUsage);
         }
@@ -732,7 +732,7 @@ A site can only be used here after you turn on Allow automation for it in Observ
 
     private static string Label(Protocol protocol) => protocol switch
     {
-        Protocol.Ftps or Protocol.FtpsImplicit => "FTPS",
+        Protocol.FtpsExplicit or Protocol.FtpsImplicit => "FTPS",
         Protocol.Sftp => "SFTP",
         _ => "FTP",
     };

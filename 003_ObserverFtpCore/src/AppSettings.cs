@@ -9,7 +9,7 @@ public sealed class AppSettings
     private string _file = "";
 
     public ThemeChoice Theme { get; set; } = ThemeChoice.System;
-    public DateShown DateShown { get; set; } = DateShown.Server;
+    public DateShown DateShown { get; set; } = DateShown.Modified;
     public SortColumn Sort { get; set; } = SortColumn.Modified;
     public bool SortDescending { get; set; } = true;
     public bool Compare { get; set; } = true;
@@ -91,7 +91,3 @@ public sealed class AppSettings
         Save();
     }
 }
-
-public enum ThemeChoice { System, Light, Dark }
-public enum DateShown { Server, Local }
-public enum SortColumn { Name, Size, Modified, Type }

@@ -113,7 +113,7 @@ public sealed class CompareEngine
                 (false, false) => Unchanged(sameSize),
                 (true, false) => PairState.ChangedHere,
                 (false, true) => PairState.ChangedThere,
-                _ => sameBytes ? Unchanged(sameSize) : PairState.Conflict
+                _ => sameBytes ? Unchanged(sameSize) : PairState.ChangedBoth
             };
             return pair;
         }

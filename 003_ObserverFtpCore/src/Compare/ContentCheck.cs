@@ -1,7 +1,5 @@
 namespace ObserverFtp.Core.Compare;
 
-public enum DiffKind { Same, Added, Removed }
-
 public sealed record DiffLine(DiffKind Kind, int? Left, int? Right, string Text);
 
 /// <summary>

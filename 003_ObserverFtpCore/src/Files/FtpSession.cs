@@ -108,6 +108,8 @@ public sealed class FtpSession : IRemoteSession
             // The name is everything after the last slash; for "/a/b.txt" that is "b.txt", listed
             // from "/a".
             var name = path[(path.LastIndexOf('/') + 1)..];
+            // A missing folder can't hold the item; listing it would throw instead.
+            if (!await _client.DirectoryExists(folder, ct)) return null;
             var item = (await _client.GetListing(folder, FtpListOption.AllFiles, ct)).FirstOrDefault(i => i.Name == name);
             return item == null ? null : ToEntry(item, folder);
         }, ct);

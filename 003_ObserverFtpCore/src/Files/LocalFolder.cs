@@ -64,17 +64,17 @@ public static class LocalFolder
     /// </summary>
     public static string[]? RelativeSegments(string root, string path)
     {
-        // Both paths are normalised and trimmed, so a trailing backslash or a relative form
+        // Both paths are normalised and trimmed, so a trailing separator or a relative form
         // doesn't affect the comparison.
-        var folder = Path.GetFullPath(root).TrimEnd('\\');
-        var target = Path.GetFullPath(path).TrimEnd('\\');
+        var folder = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+        var target = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
         if (target.Equals(folder, StringComparison.OrdinalIgnoreCase))
             return Array.Empty<string>();
         // The separator is included in the prefix test, so "C:\ab" doesn't count as being under
         // "C:\a".
-        if (!target.StartsWith(folder + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!target.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        return target[(folder.Length + 1)..].Split('\\', StringSplitOptions.RemoveEmptyEntries);
+        return target[(folder.Length + 1)..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
     }
 }

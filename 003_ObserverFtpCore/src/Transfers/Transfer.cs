@@ -1,7 +1,5 @@
 namespace ObserverFtp.Core.Transfers;
 
-public enum TransferDirection { Upload, Download }
-
 /// <summary>One file or folder to move, and where it lands.</summary>
 public sealed record TransferItem(
     TransferDirection Direction,
