@@ -203,7 +203,7 @@ public sealed partial class ConnectionView : UserControl, IComponentConnector
         grid.Children.Add(tb);
     }
 
-    internal static bool IsDiffable(FilePair p) => !p.IsFolder && p.State is PairState.Different or PairState.Conflict;
+    internal static bool IsDiffable(FilePair p) => !p.IsFolder && p.State is PairState.Different or PairState.ChangedBoth;
 
     [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2609")]
     [global::System.Diagnostics.DebuggerNonUserCode]

@@ -45,8 +45,8 @@ public sealed partial class DiffWindow : Window
         SetTitleBar(TitleArea);
         Root.RequestedTheme = App.Shared.Settings.Theme switch
         {
-            ThemeChoice.Light => ElementTheme.Dark,
-            ThemeChoice.Dark => ElementTheme.Light,
+            ThemeChoice.Light => ElementTheme.Light,
+            ThemeChoice.Dark => ElementTheme.Dark,
             _ => ElementTheme.Default,
         };
         AppWindow.Resize(new Windows.Graphics.SizeInt32(1400, 900));
@@ -89,7 +89,7 @@ public sealed partial class DiffWindow : Window
         var i = 0;
         while (i < diff.Count)
         {
-            if (diff[i].Kind == DiffKind.Unchanged)
+            if (diff[i].Kind == DiffKind.Same)
             {
                 var line = diff[i++];
                 rows.Add(new SideBySideRow
@@ -104,7 +104,7 @@ public sealed partial class DiffWindow : Window
             var added = new List<DiffLine>();
             // Gathers the whole run of removed and added lines up to the next unchanged line, so
             // that replacements pair up by position rather than in diff order.
-            while (i < diff.Count && diff[i].Kind != DiffKind.Unchanged)
+            while (i < diff.Count && diff[i].Kind != DiffKind.Same)
             {
                 (diff[i].Kind == DiffKind.Removed ? removed : added).Add(diff[i]);
                 i++;

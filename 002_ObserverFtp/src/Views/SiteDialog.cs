@@ -87,7 +87,7 @@ public sealed partial class SiteDialog : ContentDialog
 
         site.Name = dialog._site.Name;
         return result == ContentDialogResult.Primary
-            ? SiteDialogResult.SavedAndConnect
+            ? SiteDialogResult.SaveAndConnect
             : SiteDialogResult.Saved;
     }
 

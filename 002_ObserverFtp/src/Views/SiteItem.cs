@@ -20,9 +20,10 @@ public sealed class SiteItem
     public string Glyph => Site.Kind == SiteKind.Ssh ? "\uE756" : "\uE774";
 
     /// <summary>
-    /// Only a site that has both files and SSH gets a terminal button next to it.
+    /// A file site gets a terminal button next to it, to open a shell on its host; an SSH
+    /// server opens one when clicked.
     /// </summary>
-    public Visibility TerminalButton => Site.Kind == SiteKind.FilesAndSsh
+    public Visibility TerminalButton => Site.Kind == SiteKind.Files
         ? Visibility.Visible : Visibility.Collapsed;
 
     public string Detail

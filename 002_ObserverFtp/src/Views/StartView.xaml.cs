@@ -19,7 +19,7 @@ public sealed partial class StartView : UserControl
     private static bool _showServers;              // which tab was showing last, so it is still there when we come back
 
     private readonly Services _svc = App.Shared;
-    private SiteKind ShownKind => Lists.SelectedItem == ServersTab ? SiteKind.Terminal : SiteKind.FileSite;
+    private SiteKind ShownKind => Lists.SelectedItem == ServersTab ? SiteKind.Ssh : SiteKind.Files;
 
     public StartView()
     {
@@ -45,7 +45,7 @@ public sealed partial class StartView : UserControl
 
     private void OnListChanged(SelectorBar sender, SelectorBarSelectionChangedEventArgs args)
     {
-        _showServers = ShownKind == SiteKind.Terminal;
+        _showServers = ShownKind == SiteKind.Ssh;
         // Clearing the text raises TextChanged, so Refresh can run twice here. That is harmless,
         // and it stops one tab's filter from carrying over to the other.
         SearchBox.Text = "";
@@ -57,13 +57,13 @@ public sealed partial class StartView : UserControl
         // Counts come from the whole store, not the filtered list. Tab counts and empty hints
         // therefore ignore the search, and a search with no matches shows an empty list rather
         // than the hint.
-        var files = _svc.Sites.Sites.Where(s => s.Kind == SiteKind.FileSite).ToList();
-        var servers = _svc.Sites.Sites.Where(s => s.Kind == SiteKind.Terminal).ToList();
+        var files = _svc.Sites.Sites.Where(s => s.Kind == SiteKind.Files).ToList();
+        var servers = _svc.Sites.Sites.Where(s => s.Kind == SiteKind.Ssh).ToList();
 
         FilesTab.Text = files.Count == 0 ? "File sites" : $"File sites ({files.Count})";
         ServersTab.Text = servers.Count == 0 ? "SSH servers" : $"SSH servers ({servers.Count})";
 
-        var shown = ShownKind == SiteKind.Terminal ? servers : files;
+        var shown = ShownKind == SiteKind.Ssh ? servers : files;
         var filter = SearchBox.Text.Trim();
 
         // The filter runs over "Name Host Group" joined with spaces, so it can match across
@@ -78,17 +78,17 @@ public sealed partial class StartView : UserControl
             .Select(s => new SiteItem(s))
             .ToList();
 
-        EmptyFiles.Visibility = ShownKind == SiteKind.FileSite && files.Count == 0
+        EmptyFiles.Visibility = ShownKind == SiteKind.Files && files.Count == 0
             ? Visibility.Visible : Visibility.Collapsed;
 
-        EmptyServers.Visibility = ShownKind == SiteKind.Terminal && servers.Count == 0
+        EmptyServers.Visibility = ShownKind == SiteKind.Ssh && servers.Count == 0
             ? Visibility.Visible : Visibility.Collapsed;
 
         // Uses the unfiltered count, so the box stays visible while typing narrows the results.
         SearchBox.Visibility = shown.Count > 6 ? Visibility.Visible : Visibility.Collapsed;
-        SearchBox.PlaceholderText = ShownKind == SiteKind.Terminal ? "Find a server" : "Find a site";
+        SearchBox.PlaceholderText = ShownKind == SiteKind.Ssh ? "Find a server" : "Find a site";
 
-        Subtitle.Text = ShownKind == SiteKind.Terminal
+        Subtitle.Text = ShownKind == SiteKind.Ssh
             ? "Servers you open a terminal on. Click one to connect."
             : files.Count == 0
                 ? "Saved connections live here. Passwords are kept in the Windows password store."
@@ -122,7 +122,7 @@ public sealed partial class StartView : UserControl
     {
         var site = ((SiteItem)e.ClickedItem).Site;
 
-        if (site.Kind == SiteKind.Terminal)
+        if (site.Kind == SiteKind.Ssh)
         {
             App.Window.OpenTerminal(site);
             return;
@@ -158,7 +158,7 @@ public sealed partial class StartView : UserControl
 
     private async void OnNewServer(object sender, RoutedEventArgs e)
     {
-        var server = new Site { Kind = SiteKind.Terminal, LinkFolders = false };
+        var server = new Site { Kind = SiteKind.Ssh, LinkFolders = false };
         // Changing the tab raises OnListChanged, which also clears the search.
         Lists.SelectedItem = ServersTab;                 // so the new entry shows where it now lives
 
