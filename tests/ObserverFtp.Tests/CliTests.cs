@@ -73,6 +73,11 @@ public class CliTests(Servers servers)
         Assert.Contains("New on this PC (2)\n  .env\n  sub/deep.txt\n", text);
         Assert.Contains("1 file differs only in line endings", text);
         Assert.Contains("Skipped: new.txt", text);
+
+        var folder = JsonDocument.Parse(Cli.Run("changes", t.Site.Name, "--json", "--remote", t.Site.RemoteFolder + "/serverdir",
+            "--local", Path.Combine(t.Local, "sub")).Out).RootElement;
+        Assert.Equal(["x.txt"], Strings(folder, "onlyThere"));
+        Assert.Equal(["deep.txt"], Strings(folder, "newHere"));
     }
 
     [Theory, MemberData(nameof(Protocols))]
@@ -183,6 +188,7 @@ public class CliTests(Servers servers)
         Assert.Equal(2, Cli.Run("changes", "no-such-site-" + Guid.NewGuid()).Code);
         Assert.Equal(2, Cli.Run("changes", t.Site.Name, "--colour").Code);
         Assert.Equal(2, Cli.Run("upload", t.Site.Name).Code);
+        Assert.Contains("isn't a folder", Cli.Run("changes", t.Site.Name, "--local", Path.Combine(t.Local, "missing")).Error);
         Assert.Contains("isn't inside", Cli.Run("upload", t.Site.Name, "../outside.txt").Error);
         Assert.Contains("isn't inside", Cli.Run("download", t.Site.Name, "../outside.txt").Error);
         Assert.Equal(2, Cli.Run("undo", t.Site.Name, "last").Code);

@@ -20,11 +20,11 @@ public class SshShellTests(Servers servers)
 
         await shell.ConnectAsync(80, 24);
         shell.Resize(120, 40);
-        shell.Send(Encoding.UTF8.GetBytes("echo observer-$((6*7)) $COLUMNS\n"));
+        shell.Send(Encoding.UTF8.GetBytes("echo observer-$((6*7)) $(stty size)\n"));
 
-        for (var until = DateTime.UtcNow.AddSeconds(20); !Has("observer-42 120") && DateTime.UtcNow < until;)
+        for (var until = DateTime.UtcNow.AddSeconds(20); !Has("observer-42 40 120") && DateTime.UtcNow < until;)
             await Task.Delay(50);
-        Assert.True(Has("observer-42 120"), output.ToString());
+        Assert.True(Has("observer-42 40 120"), output.ToString());
 
         shell.Send(Encoding.UTF8.GetBytes("exit\n"));
         Assert.Null(await closed.Task.WaitAsync(TimeSpan.FromSeconds(20)));

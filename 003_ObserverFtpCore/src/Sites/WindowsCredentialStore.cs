@@ -64,8 +64,6 @@ public sealed class WindowsCredentialStore : ISecretStore
         }
         finally
         {
-            // The copy in memory is cleared before it is let go.
-            Marshal.Copy(new byte[blob.Length], 0, buffer, blob.Length);
             Marshal.FreeHGlobal(buffer);
         }
     }
